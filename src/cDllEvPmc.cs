@@ -49,7 +49,7 @@ namespace evPrimacyLibrary
         private static extern bool DeleteObject(IntPtr hObject);
 
 
-        private rr3036 objrf;
+        private RfReaderController objrf;
         private Bitmap memPic = null;       // 사진
         private Bitmap pic2 = null;
         private string printerName = "";    // 프린터드라이버 명
@@ -196,7 +196,7 @@ namespace evPrimacyLibrary
 
             // The event is hooked only after the port opens, so a failed init leaves no handler
             // attached.
-            objrf = new rr3036(rfPort);
+            objrf = new RfReaderController(rfPort);
             if (!objrf.RFinitPort())
             {
                 return "리더기를 설치해 주십시오.";
