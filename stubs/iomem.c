@@ -55,7 +55,7 @@ int WritePebble(int printerHandle, const char *cde, int cdeSize)
     command[n] = '\0';
     fprintf(stderr, "printer: %s\n", command);
 
-    snprintf(answer, sizeof answer, "ERR unknown command %s", command);
+    snprintf(answer, sizeof answer, "ERR unknown command %.400s", command);
     if (command[0] == 'S' || command[0] == 'P')
         strcpy(answer, "OK");
     for (i = 0; i < sizeof queries / sizeof queries[0]; i++)
