@@ -21,10 +21,11 @@ namespace evPrimacyLibrary.Tests
         public readonly string LibraryEnd;
         public readonly SerialPort Reader;
         private readonly Process socat;
+        private readonly string dir;
 
         public PtyPair()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "evpmc-" + Guid.NewGuid().ToString("N"));
+            dir = Path.Combine(Path.GetTempPath(), "evpmc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             LibraryEnd = Path.Combine(dir, "rf");
             string readerEnd = Path.Combine(dir, "reader");
@@ -75,6 +76,8 @@ namespace evPrimacyLibrary.Tests
         {
             Reader.Close();
             socat.Kill();
+            socat.WaitForExit();
+            Directory.Delete(dir, true);
         }
     }
 
