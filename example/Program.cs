@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using evPrimacyLibrary;
 using evPrimacyLibrary.Printer;
 
 namespace evPrimacyLibrary.Example

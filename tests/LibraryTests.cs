@@ -89,7 +89,7 @@ namespace evPrimacyLibrary.Tests
         {
             Assert.Equal("-1,사전미등록 카드입니다.", Issue(() => pmc.PrintCmd2(photo, "a", "b", "c", CardData, "7"), reader =>
             {
-                pty.Answer(reader, PtyPair.Hex("0D 00 00 00 11 22 33 44 55 66 77 88 D7 61"));
+                pty.Answer(reader, PtyPair.Hex(ReaderTests.Uid));
                 pty.Read(16);
                 pty.Answer(reader, PtyPair.Hex("09 00 00 00 FF FF FF FF 00 00"));
             }));

@@ -7,7 +7,7 @@ namespace evPrimacyLibrary.Tests
     [Collection("pty")]
     public class ReaderTests : IDisposable
     {
-        const string Uid = "0D 00 00 00 11 22 33 44 55 66 77 88 D7 61";
+        internal const string Uid = "0D 00 00 00 11 22 33 44 55 66 77 88 D7 61";
         const string ReadKey = "0F 00 23 00 11 22 33 44 55 66 77 88 00 0A 6C 9E";
         const string KeyAnswer = "09 00 00 00 64 6C 00 05 C4 CC";
         static readonly byte[] Serial = PtyPair.Hex("11 22 33 44 55 66 77 88");

@@ -13,8 +13,8 @@ namespace evPrimacyLibrary.Printer
     /// </summary>
     public class CPrinter
     {
-        public const Char ESC = (char)27;
-        public const Char CR = '\r';
+        public const Char ESC = SequencerManager.ESC;
+        public const Char CR = SequencerManager.CR;
 
         public string gsPrinterName = "";   // 프린터 명
         public string gsDriverName = "";    // 드라이버 명
