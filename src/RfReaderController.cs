@@ -252,6 +252,8 @@ namespace evPrimacyLibrary
                         SerialBuff.Clear();
                         if (CardDateTime.Count > 0 && WriteCnt < 3)
                             CallRFWriteCardData2(Serial, ++WriteCnt, CardDateTime);
+                        else if (LockBlockNum.Count > 0)
+                            CallRFWriteLock(Serial, LockBlockNum.Dequeue());
                         else
                             Event(String.Format("{0},{1}", 1, snNumber.Substring(0, 10)));
                     }

@@ -173,6 +173,9 @@ namespace evPrimacyLibrary
         #region 텍스트 생상 지정
         public bool SetTextColor(int _R, int _G, int _B)
         {
+            T1Red = T2Red = T3Red = _R;
+            T1Green = T2Green = T3Green = _G;
+            T1Blue = T2Blue = T3Blue = _B;
             return true;
         }
         #endregion
@@ -268,7 +271,7 @@ namespace evPrimacyLibrary
         void EventInstance_Event(string str)
         {
             string[] strs = str.Split(',');
-            objrf.SaveErrLog(strs.ToString());
+            objrf.SaveErrLog(str);
             if (strs.Length <= 1) return;
             switch (strs[0])
             {

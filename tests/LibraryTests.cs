@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.IO.Ports;
+using System.Reflection;
 using System.Threading.Tasks;
 using evPrimacyLibrary.Printer;
 using Xunit;
@@ -24,7 +25,11 @@ namespace evPrimacyLibrary.Tests
             this.pty = pty;
             PtyPair.Attach(true);
             pty.Reader.DiscardInBuffer();
-            using (Bitmap bitmap = new Bitmap(8, 8)) bitmap.Save(photo);
+            using (Bitmap bitmap = new Bitmap(8, 8))
+            {
+                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(Color.Blue);
+                bitmap.Save(photo);
+            }
         }
 
         public void Dispose()
@@ -60,6 +65,29 @@ namespace evPrimacyLibrary.Tests
         public void PrintCmd2_StartsTheReader_AndTimesOutWithoutAnAnswer()
         {
             Assert.Equal("-1,???프린터를 확인해 주십시오.", Issue(() => pmc.PrintCmd2(photo, "a", "b", "c", CardData, "7"), reader => { }));
+        }
+
+        [Fact]
+        public void PrintedPage_HasThePhotoAndTextWhereAndAsSet()
+        {
+            Assert.True(pmc.SetPrintText(40, 40, 300, 400, 40, 600, "Arial", 60, 40, 700, "Arial", 40, 40, 800, "Arial", 40));
+            Assert.True(pmc.SetTextColor(255, 0, 0));
+            using (Bitmap page = new Bitmap(648, 1016))
+            {
+                Assert.Equal("-1,불량카드입니다.카드를 배출해 주십시오.", Issue(() => pmc.PrintCmd2(photo, "WWWW", "b", "c", CardData, "7"), reader =>
+                {
+                    // The spooler's part: the page is drawn by the library's own page handler.
+                    using (Graphics g = Graphics.FromImage(page))
+                        typeof(CDllevPmc).GetMethod("CallPrintDocument", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pmc, new object[] { g });
+                    pty.Answer(reader, PtyPair.Hex("04 00 0E 2C B3"));
+                }));
+                Assert.Equal(Color.Blue.ToArgb(), page.GetPixel(190, 240).ToArgb());
+                bool red = false;
+                for (int y = 600; y < 700; y++)
+                    for (int x = 40; x < page.Width; x++)
+                        red |= page.GetPixel(x, y).ToArgb() == Color.Red.ToArgb();
+                Assert.True(red);
+            }
         }
 
         [Fact]
@@ -166,8 +194,6 @@ namespace evPrimacyLibrary.Tests
             Assert.Equal(Environment.CurrentDirectory, pmc.Hello("x"));
             using (Image image = Image.FromFile(photo)) Assert.Equal("test", pmc.test(image));
             Assert.Equal("a", pmc.test2(new[] { "a", "b" }));
-            Assert.True(pmc.SetPrintText(1, 2, 3, 4, 5, 6, "Arial", 7, 8, 9, "Arial", 10, 11, 12, "Arial", 13));
-            Assert.True(pmc.SetTextColor(1, 2, 3));
         }
     }
 }

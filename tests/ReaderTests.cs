@@ -36,8 +36,6 @@ namespace evPrimacyLibrary.Tests
         {
             Assert.True(reader.SendRRReader());
             Assert.Equal("05 00 01 06 98 11", pty.Read(6));
-            Assert.True(reader.CallRFWriteLock(Serial, 3));
-            Assert.Equal("0E 00 22 08 11 22 33 44 55 66 77 88 03 BE BE", pty.Read(15));
             Assert.True(reader.CallRFWriteCardData3(Serial, 4, new Queue<byte>(new byte[] { 1, 2 })));
             Assert.Equal("12 00 21 08 11 22 33 44 55 66 77 88 05 01 02 00 00 C7 D7", pty.Read(19));
         }
@@ -47,6 +45,7 @@ namespace evPrimacyLibrary.Tests
         {
             reader.sCardInfo(new byte[] { 1, 0x5a });
             reader.sCardTime(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 });
+            reader.SetLockBlock(new[] { 1, 2, 3, 4 });
             pty.Answer(reader, PtyPair.Hex(Uid));
             Assert.Equal(ReadKey, pty.Read(16));
             pty.Answer(reader, PtyPair.Hex(KeyAnswer));
@@ -57,6 +56,11 @@ namespace evPrimacyLibrary.Tests
             Assert.Equal("12 00 21 08 11 22 33 44 55 66 77 88 03 15 14 17 16 70 A3", pty.Read(19));
             pty.Answer(reader, WriteOk);
             Assert.Equal("12 00 21 08 11 22 33 44 55 66 77 88 04 19 18 1B 00 2C 7D", pty.Read(19));
+            foreach (string lockFrame in new[] { "01 AC 9D", "02 37 AF", "03 BE BE", "04 01 CA" })
+            {
+                pty.Answer(reader, WriteOk);
+                Assert.Equal("0E 00 22 08 11 22 33 44 55 66 77 88 " + lockFrame, pty.Read(15));
+            }
             Assert.Empty(events);
             pty.Answer(reader, WriteOk);
             Assert.Equal(new[] { "1,1122334455" }, events);
