@@ -111,10 +111,12 @@ namespace evPrimacyLibrary
 
             if (!ReadPebble(_printerPtr, bufferPtr, 512, ref dataLen))
             {
+                Marshal.FreeHGlobal(bufferPtr);
                 return false;
             }
 
             string resultString = Marshal.PtrToStringAnsi(bufferPtr);
+            Marshal.FreeHGlobal(bufferPtr);
             if (resultString == null) return false;
 
             int answer;

@@ -30,9 +30,8 @@ namespace evPrimacyLibrary
 
             try
             {
-                // OpenWrite overwrites from the start and does not truncate, so an older, longer
-                // file keeps its trailing bytes.
-                _fs = File.OpenWrite(_filename);
+                // Create truncates an existing file, so no bytes of an older, longer output remain.
+                _fs = File.Create(_filename);
             }
             catch (Exception)
             {

@@ -110,6 +110,7 @@ namespace evPrimacyLibrary
             catch (Exception m)
             {
                 MessageBox.Show(m.Message + "/" + j.ToString());
+                writer.Close();
                 return false;
             }
             return true;
@@ -174,7 +175,7 @@ namespace evPrimacyLibrary
             int fileLen = (int)fileStream.Length;
 
             BinaryReader binaryReader = new BinaryReader(fileStream);
-            Byte[] buffer = new Byte[fileLen];
+            Byte[] buffer;
 
             if (isColorInput)
             {
@@ -185,7 +186,7 @@ namespace evPrimacyLibrary
                binaryReader.BaseStream.Position = 62; //0036 - byte for color pannel (BlueGreenRed_empty0)
                                                       //          BlueGreenRed_Info
             }
-            binaryReader.ReadBytes(fileLen).CopyTo(buffer, 0);
+            buffer = binaryReader.ReadBytes(fileLen);
             binaryReader.Close();
 
             return buffer;

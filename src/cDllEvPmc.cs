@@ -198,7 +198,8 @@ namespace evPrimacyLibrary
 
 
             // The event is hooked only after the port opens, so a failed init leaves no handler
-            // attached.
+            // attached. A reader from an earlier call is closed first, so its port can be reopened.
+            if (objrf != null) objrf.ClosePort();
             objrf = new RfReaderController(rfPort);
             if (!objrf.RFinitPort())
             {
@@ -278,19 +279,20 @@ namespace evPrimacyLibrary
                 case "1": // 리딩완료
                     snNumber = strs[1];
                     objrf.SaveErrLog("RF리딩완료 발급시작");
-                    // In void mode a successful read prints nothing further.
-                    if (print_void_str == 0)
+                    // In void mode (PrintCmd2 with an expiry in the past) the card is still
+                    // issued, with VOID rows printed in place of the photo and texts.
+                    if (print_void_str != 0)
                     {
-                        if (!SetDriverPrint())
-                        {
-                            returnString = "-1,프린트 중 에러";
-                        }
-                        // This only fills returnString if it is still empty, so an earlier print
-                        // error is not overwritten. Success example: "1,<uid>" becomes
-                        // "1,<uid>,<member no>".
-                        if (returnString == "") returnString = str + "," + this.MemberNo;
-
+                        memText = new string[4] { "VOIDVOIDVOIDVOIDVOID", "VOIDVOIDVOIDVOIDVOID", "VOIDVOIDVOIDVOIDVOID", "VOIDVOIDVOIDVOIDVOID" };
                     }
+                    if (!SetDriverPrint())
+                    {
+                        returnString = "-1,프린트 중 에러";
+                    }
+                    // This only fills returnString if it is still empty, so an earlier print
+                    // error is not overwritten. Success example: "1,<uid>" becomes
+                    // "1,<uid>,<member no>".
+                    if (returnString == "") returnString = str + "," + this.MemberNo;
                     break;
                 case "-1":// 에러, 리프레시에러, (사용불가)
                     // Only this exact reader text counts as an already-used card, which gets VOID
@@ -670,14 +672,13 @@ namespace evPrimacyLibrary
             int lenPayload = Convert.ToInt32(ms.Length);
 
             BinaryReader br = new BinaryReader(ms);
-            byte[] pureBitmap = new byte[lenPayload];
+            byte[] pureBitmap;
 
             if (isColorInput) br.BaseStream.Position = 54;
             else br.BaseStream.Position = 62;
 
-            // Fewer bytes remain than lenPayload after the seek, so the last 54 or 62 bytes of
-            // pureBitmap stay zero.
-            br.ReadBytes(lenPayload).CopyTo(pureBitmap, 0);
+            // Only the bytes after the header are left to read, so pureBitmap is the pixel data alone.
+            pureBitmap = br.ReadBytes(lenPayload);
             br.Close();
             ms.Close();
 
@@ -1035,7 +1036,7 @@ namespace evPrimacyLibrary
                     }
                     System.Threading.Thread.Sleep(150);
                 }
-                if ((RefreshCount >= 300) || returnString == "") returnString = "-1,???프린터를 확인해 주십시오.";
+                if ((RefreshCount > 300) || returnString == "") returnString = "-1,???프린터를 확인해 주십시오.";
                 objrf.SaveErrLog("UID: " + returnString);
             }
             catch (Exception ex)
@@ -1136,7 +1137,7 @@ namespace evPrimacyLibrary
                     }
                     System.Threading.Thread.Sleep(100);
                 }
-                if ((RefreshCount >= 300) || returnString == "") returnString = "-1,???프린터를 확인해 주십시오.";
+                if ((RefreshCount > 300) || returnString == "") returnString = "-1,???프린터를 확인해 주십시오.";
                 objrf.SaveErrLog("UID: " + returnString);
             }
             catch (Exception ex)

@@ -189,6 +189,19 @@ namespace evPrimacyLibrary.Tests
         }
 
         [Fact]
+        public void FileWriter_ReplacesAnEarlierLongerOutput()
+        {
+            string output = Path.Combine(Path.GetTempPath(), "evpmc-output.prn");
+            File.WriteAllText(output, "an earlier, longer output");
+            IWriter writer = new WriterFactory().CreateWriter("File", output);
+            Assert.True(writer.Open());
+            writer.Write(new byte[] { 0x1B, 0x53 }, 2);
+            writer.Close();
+            Assert.Equal(new byte[] { 0x1B, 0x53 }, File.ReadAllBytes(output));
+            File.Delete(output);
+        }
+
+        [Fact]
         public void HostChecks_Answer()
         {
             Assert.Equal(Environment.CurrentDirectory, pmc.Hello("x"));
