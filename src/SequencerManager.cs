@@ -175,7 +175,6 @@ namespace evPrimacyLibrary
             int fileLen = (int)fileStream.Length;
 
             BinaryReader binaryReader = new BinaryReader(fileStream);
-            Byte[] buffer;
 
             if (isColorInput)
             {
@@ -186,7 +185,7 @@ namespace evPrimacyLibrary
                binaryReader.BaseStream.Position = 62; //0036 - byte for color pannel (BlueGreenRed_empty0)
                                                       //          BlueGreenRed_Info
             }
-            buffer = binaryReader.ReadBytes(fileLen);
+            Byte[] buffer = binaryReader.ReadBytes(fileLen);
             binaryReader.Close();
 
             return buffer;

@@ -672,13 +672,12 @@ namespace evPrimacyLibrary
             int lenPayload = Convert.ToInt32(ms.Length);
 
             BinaryReader br = new BinaryReader(ms);
-            byte[] pureBitmap;
 
             if (isColorInput) br.BaseStream.Position = 54;
             else br.BaseStream.Position = 62;
 
             // Only the bytes after the header are left to read, so pureBitmap is the pixel data alone.
-            pureBitmap = br.ReadBytes(lenPayload);
+            byte[] pureBitmap = br.ReadBytes(lenPayload);
             br.Close();
             ms.Close();
 
