@@ -104,21 +104,20 @@ namespace evPrimacyLibrary
         {
             try
             {
-                string str2 = this.rfPort;
-                if (str2 == "")
+                if (this.rfPort == "")
                 {
                     return false;
                 }
                 if (!this.RFPortControl.IsOpen)
                 {
-                    this.RFPortControl.PortName = str2;
+                    this.RFPortControl.PortName = this.rfPort;
                     this.RFPortControl.Open();
                     return true;
                 }
                 else
                 {
                     RFPortControl.Close();
-                    this.RFPortControl.PortName = str2;
+                    this.RFPortControl.PortName = this.rfPort;
                     this.RFPortControl.Open();
                     return true;
                 }
@@ -164,7 +163,7 @@ namespace evPrimacyLibrary
 
                 for (j = 0; j < 8; j++)
                 {
-                    if (((UInt16)current_crc_value & 0x0001) > 0) current_crc_value = (UInt16)((UInt16)(current_crc_value >> 1) ^ POLYNOMIAL);
+                    if ((current_crc_value & 0x0001) > 0) current_crc_value = (UInt16)((current_crc_value >> 1) ^ POLYNOMIAL);
                     else current_crc_value = (UInt16)(current_crc_value >> 1);
                 }
             }
@@ -188,7 +187,7 @@ namespace evPrimacyLibrary
 
                 for (j = 0; j < 8; j++)
                 {
-                    if (((UInt16)current_crc_value & 0x0001) > 0) current_crc_value = (UInt16)((UInt16)(current_crc_value >> 1) ^ POLYNOMIAL);
+                    if ((current_crc_value & 0x0001) > 0) current_crc_value = (UInt16)((current_crc_value >> 1) ^ POLYNOMIAL);
                     else current_crc_value = (UInt16)(current_crc_value >> 1);
                 }
             }
@@ -538,7 +537,7 @@ namespace evPrimacyLibrary
                     if (_queue.Count > 0)
                         byteArray[15 + k] = (byte)(_queue.Dequeue() ^ Serial[0]);
                     else
-                        byteArray[15 + k] = (byte)0;
+                        byteArray[15 + k] = 0;
                 }
                 byteArray[17] = Convert.ToByte(this.crc_16(byteArray) & 0xFF);
                 byteArray[18] = Convert.ToByte(this.crc_16(byteArray) >> 8 & 0xFF);
@@ -576,11 +575,11 @@ namespace evPrimacyLibrary
                 for (int k = 0; k < 4; k++)
                 {
                     if ((WriteCnt == 1) && (k == 0))
-                        byteArray[13 + k] = (byte)0;
+                        byteArray[13 + k] = 0;
                     else if (_queue.Count > 0)
                         byteArray[13 + k] = (byte)(_queue.Dequeue() ^ Serial[0]);
                     else
-                        byteArray[13 + k] = (byte)0;
+                        byteArray[13 + k] = 0;
                 }
                 byteArray[17] = Convert.ToByte(this.crc_16(byteArray) & 0xFF);
                 byteArray[18] = Convert.ToByte(this.crc_16(byteArray) >> 8 & 0xFF);
@@ -621,7 +620,7 @@ namespace evPrimacyLibrary
                     if (_queue.Count > 0)
                         byteArray[13 + k] = _queue.Dequeue();
                     else
-                        byteArray[13 + k] = (byte)0;
+                        byteArray[13 + k] = 0;
                 }
                 byteArray[17] = Convert.ToByte(this.crc_16(byteArray) & 0xFF);
                 byteArray[18] = Convert.ToByte(this.crc_16(byteArray) >> 8 & 0xFF);
@@ -664,9 +663,7 @@ namespace evPrimacyLibrary
 
             StreamWriter sw = new StreamWriter(fileStream);
 
-            string cardInfo = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + ex;
-
-            sw.WriteLine(cardInfo);
+            sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + ex);
             sw.Flush();
             sw.Close();
         }
