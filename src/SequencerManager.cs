@@ -59,20 +59,20 @@ namespace evPrimacyLibrary
 
         public String GetDocumentHeader(PrinterParameters printerParameters)
         {
-            return  "\x1b" + "Pem;2" + CR + 
-                    "\x1b" + "Pr;" + printerParameters.Ribbon + CR +
-                    "\x1b" + "Pmi;" + printerParameters.InsertionMode + CR;
+            return  ESC + "Pem;2" + CR + 
+                    ESC + "Pr;" + printerParameters.Ribbon + CR +
+                    ESC + "Pmi;" + printerParameters.InsertionMode + CR;
         }
 
         public String GetPageHeader(PrinterParameters printerParameters)
         {
-            return  "\x1b" + "Pl;a" + ";=" + ";" + printerParameters.ColorLuminosity.ToString() + CR +
-                    "\x1b" + "Pc;a" + ";=" + ";" + printerParameters.ColorContrast.ToString() + CR +
-                    "\x1b" + "Pl;k" + ";=" + ";" + printerParameters.BlackLuminosity.ToString() + CR +
-                    "\x1b" + "Pc;k" + ";=" + ";" + printerParameters.BlackContrast.ToString() + CR +
-                    "\x1b" + "Ss" + CR +
-                    "\x1b" + "Sr" + CR +
-                    "\x1b" + "Wcb;a" + CR;
+            return  ESC + "Pl;a" + ";=" + ";" + printerParameters.ColorLuminosity.ToString() + CR +
+                    ESC + "Pc;a" + ";=" + ";" + printerParameters.ColorContrast.ToString() + CR +
+                    ESC + "Pl;k" + ";=" + ";" + printerParameters.BlackLuminosity.ToString() + CR +
+                    ESC + "Pc;k" + ";=" + ";" + printerParameters.BlackContrast.ToString() + CR +
+                    ESC + "Ss" + CR +
+                    ESC + "Sr" + CR +
+                    ESC + "Wcb;a" + CR;
         }
 
 
