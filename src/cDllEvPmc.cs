@@ -419,20 +419,13 @@ namespace evPrimacyLibrary
         private bool SetOut()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
                 Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
 
-                blnRetVal = this.Printer.DoAction("\x1BSe\r", 30 * 1000, ref bCancelJob);
-                if (blnRetVal == true)
-                {
-                }
-                else
-                {
-                }
+                this.Printer.DoAction("\x1BSe\r", 30 * 1000, ref bCancelJob);
 
                 Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
 
@@ -450,20 +443,13 @@ namespace evPrimacyLibrary
         public bool SetEject()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
                 Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
 
-                blnRetVal = this.Printer.DoAction("\x1BSer\r", 30 * 1000, ref bCancelJob);
-                if (blnRetVal == true)
-                {
-                }
-                else
-                {
-                }
+                this.Printer.DoAction("\x1BSer\r", 30 * 1000, ref bCancelJob);
 
                 Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
                 Printer.CloseEvoPrinter();
@@ -481,20 +467,13 @@ namespace evPrimacyLibrary
         public bool SetReset()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
                 Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
 
-                blnRetVal = this.Printer.DoAction("\x1BSrs\r", 30 * 1000, ref bCancelJob);
-                if (blnRetVal == true)
-                {
-                }
-                else
-                {
-                }
+                this.Printer.DoAction("\x1BSrs\r", 30 * 1000, ref bCancelJob);
 
                 Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
                 Printer.CloseEvoPrinter();
@@ -511,19 +490,12 @@ namespace evPrimacyLibrary
         public bool SetReadPosition()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
                 Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
                
-                blnRetVal = this.Printer.DoAction("\x1BSis\r", 30 * 1000, ref bCancelJob);
-                if (blnRetVal == true)
-                {
-                }
-                else
-                {
-                }
+                this.Printer.DoAction("\x1BSis\r", 30 * 1000, ref bCancelJob);
 
                 Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
                 Printer.CloseEvoPrinter();
@@ -540,7 +512,6 @@ namespace evPrimacyLibrary
         public bool CardErase()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
@@ -548,13 +519,7 @@ namespace evPrimacyLibrary
                 
                 Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
 
-                blnRetVal = this.Printer.DoAction("\x1BSp;e\r", 30 * 1000, ref bCancelJob);
-                if (blnRetVal == true)
-                {                    
-                }
-                else
-                {                    
-                }
+                this.Printer.DoAction("\x1BSp;e\r", 30 * 1000, ref bCancelJob);
 
                 Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
                 Printer.CloseEvoPrinter();
@@ -571,20 +536,13 @@ namespace evPrimacyLibrary
         public bool CardFrontIn()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
                 Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
 
-                blnRetVal = this.Printer.DoAction("\x1BSib\r", 30 * 1000, ref bCancelJob);
-                if (blnRetVal == true)
-                {
-                }
-                else
-                {
-                }
+                this.Printer.DoAction("\x1BSib\r", 30 * 1000, ref bCancelJob);
 
                 Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
                 Printer.CloseEvoPrinter();
@@ -605,7 +563,6 @@ namespace evPrimacyLibrary
         private string GetribbonAndcleaning()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
             string strOutString = "";
 
             
@@ -635,11 +592,10 @@ namespace evPrimacyLibrary
         private bool ReadLastStatus()
         {
             bool bCancelJob = true;
-            bool blnRetVal = true;
 
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                blnRetVal = this.Printer.DoAction("\x1BRls\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BRls\r", 30 * 1000, ref bCancelJob);
                 Printer.CloseEvoPrinter();
             }
             else
