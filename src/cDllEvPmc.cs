@@ -610,9 +610,7 @@ namespace evPrimacyLibrary
         private Bitmap ByteArrayToImage(byte[] bytes)
         {
             System.IO.MemoryStream ms = new System.IO.MemoryStream(bytes);
-            Bitmap image = new Bitmap(ms);
-
-            return image;
+            return new Bitmap(ms);
         }
         /// <summary>
         /// BMP headers are cut off before the pixel data. A 24-bit file has a 14-byte file header
@@ -654,7 +652,7 @@ namespace evPrimacyLibrary
 
                 // The page is drawn portrait at 648 x 1016 and then turned 90 degrees, so its
                 // final size is 1016 x 648, matching the panel size.
-                Bitmap img = new System.Drawing.Bitmap(648, 1016, PixelFormat.Format24bppRgb);
+                Bitmap img = new System.Drawing.Bitmap(pHeight, pWidth, PixelFormat.Format24bppRgb);
 
                 // 바이트값으로 변환
                 using (Graphics g = System.Drawing.Graphics.FromImage(img))
@@ -677,7 +675,6 @@ namespace evPrimacyLibrary
                 Graphics graphics = Graphics.FromImage(img);
                 graphics.Clear(Color.White);
                 graphics.DrawString("test", emFont, Brushes.Black, 150, 300);
-                int yy = (int)T1y;
 
                 // Only the first two text lines are drawn on this panel.
                 if (memText.Length != 0)
@@ -959,9 +956,8 @@ namespace evPrimacyLibrary
                     return "-1,이미지가 존재하지 않습니다.";
                 }
 
-                bool result = ReadLastStatus();
                 // 프린터의 시작상태를 확인 한다.
-                if (!result)
+                if (!ReadLastStatus())
                 {
                     return "-1,프린터를 확인하세요";
                 }
@@ -971,11 +967,10 @@ namespace evPrimacyLibrary
                 {
                     return "-1," + this.Printer.getLastAnswerError;
                 }
-                string[] txt = new string[3] { _PrintText1, _PrintText2, _PrintText3 };
                 // Bitmap(path) keeps the file open until memPic is disposed at the end of this
                 // method.
                 memPic = new Bitmap(_memImg);
-                memText = txt;
+                memText = new string[3] { _PrintText1, _PrintText2, _PrintText3 };
 
                 snNumber = "";
 
@@ -1060,9 +1055,8 @@ namespace evPrimacyLibrary
                     return "-1,이미지가 존재하지 않습니다.";
                 }
 
-                bool result = ReadLastStatus();
                 // 프린터의 시작상태를 확인 한다.
-                if (!result)
+                if (!ReadLastStatus())
                 {
                     return "-1,프린터를 확인하세요";
                 }
@@ -1076,8 +1070,7 @@ namespace evPrimacyLibrary
                 // The caller's Image is copied into a new Bitmap, so disposing memPic later leaves
                 // the caller's object untouched.
                 memPic = new Bitmap(_memImg);
-                string[] txt = new string[3] { _PrintText1, _PrintText2, _PrintText3 };
-                memText = txt;
+                memText = new string[3] { _PrintText1, _PrintText2, _PrintText3 };
                 returnString = "";
 
                 snNumber = "";
