@@ -413,146 +413,146 @@ namespace evPrimacyLibrary
         /// <summary>
         /// All the single-command actions below share one pattern. Open, switch mode with a 4 s
         /// timeout, run the action with a 30 s timeout, switch mode back, close. The mode switch
-        /// back runs whatever the action returned. Each returns bCancelJob as DoAction left it, or
+        /// back runs whatever the action returned. Each returns bOk as DoAction left it, or
         /// false when the printer cannot be opened.
         /// </summary>
         private bool SetOut()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bOk);
 
-                this.Printer.DoAction("\x1BSe\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BSe\r", 30 * 1000, ref bOk);
 
-                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bOk);
 
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
 
-            return bCancelJob;
+            return bOk;
         }
         #endregion
         #region 배출
         public bool SetEject()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bOk);
 
-                this.Printer.DoAction("\x1BSer\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BSer\r", 30 * 1000, ref bOk);
 
-                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
 
-            return bCancelJob;
+            return bOk;
         }
         #endregion
         #region 재시작
         // 전원 죽었다가 커면 누름
         public bool SetReset()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bOk);
 
-                this.Printer.DoAction("\x1BSrs\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BSrs\r", 30 * 1000, ref bOk);
 
-                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
 
-            return bCancelJob;
+            return bOk;
         }
         #endregion
         #region RF리딩 03번 블락
         public bool SetReadPosition()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bOk);
                
-                this.Printer.DoAction("\x1BSis\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BSis\r", 30 * 1000, ref bOk);
 
-                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
 
-            return bCancelJob;
+            return bOk;
         }
         #endregion
         #region 카드 초기화
         public bool CardErase()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
 
                 
-                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bOk);
 
-                this.Printer.DoAction("\x1BSp;e\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BSp;e\r", 30 * 1000, ref bOk);
 
-                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
 
-            return bCancelJob;
+            return bOk;
         }
         #endregion
         #region 카드삽입
         public bool CardFrontIn()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 4 * 1000, ref bOk);
 
-                this.Printer.DoAction("\x1BSib\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BSib\r", 30 * 1000, ref bOk);
 
-                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 4 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
 
-            return bCancelJob;
+            return bOk;
         }
         #endregion
         #region 잉크리본과 정전기 구하기
@@ -562,18 +562,18 @@ namespace evPrimacyLibrary
         /// </summary>
         private string GetribbonAndcleaning()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
             string strOutString = "";
 
             
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                Printer.DoAction("\x001BPem;2\r", 30 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;2\r", 30 * 1000, ref bOk);
 
                 Printer.SetCde = "\x1BRlr;r\r";
-                Printer.WRPrinter(ref bCancelJob);
+                Printer.WRPrinter(ref bOk);
                 strOutString = Printer.getLastAnswer;
-                Printer.DoAction("\x001BPem;0\r", 30 * 1000, ref bCancelJob);
+                Printer.DoAction("\x001BPem;0\r", 30 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
                 return strOutString;
             }
@@ -591,18 +591,18 @@ namespace evPrimacyLibrary
         /// </summary>
         private bool ReadLastStatus()
         {
-            bool bCancelJob = true;
+            bool bOk = true;
 
             if (Printer.OpenEvoPrinter() != IntPtr.Zero)
             {
-                this.Printer.DoAction("\x1BRls\r", 30 * 1000, ref bCancelJob);
+                this.Printer.DoAction("\x1BRls\r", 30 * 1000, ref bOk);
                 Printer.CloseEvoPrinter();
             }
             else
             {
-                bCancelJob = false;
+                bOk = false;
             }
-            return bCancelJob;
+            return bOk;
         }
         #endregion
 
